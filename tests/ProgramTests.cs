@@ -27,6 +27,7 @@ public class ProgramTests
         Assert.False((bool)first["is_picture_in_picture"]!);
         Assert.True((bool)JsonNode.Parse(lines[1])!["local_microphone_muted"]!);
         Assert.Equal("""{"identity_conflict":true}""", lines[2]);
+        Assert.Equal(["null", "null"], Helper.Run(["meet", "https://meet.google.com/xyz-wxyz-xyz"], input).Lines);
     }
 
     [Fact]
