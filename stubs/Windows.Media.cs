@@ -5,7 +5,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using Windows.Storage;
 
@@ -100,13 +99,12 @@ namespace Windows.Media.MediaProperties
             return new MediaEncodingProfile
             {
                 Audio = AudioEncodingProperties.CreateAac(probe.SampleRate, probe.ChannelCount,
-                    AverageBitrate(await File.ReadAllBytesAsync(file.FilePath))),
+                    AverageBitrate(MovieBox(file.FilePath))),
             };
         }
 
-        private static uint AverageBitrate(byte[] file)
+        private static uint AverageBitrate(ReadOnlySpan<byte> moov)
         {
-            var moov = TopLevelBox(file, "moov");
             var esds = moov.IndexOf("esds"u8);
             if (esds < 4) return 0;
             var descriptors = moov[(esds + 8)..];
@@ -132,19 +130,33 @@ namespace Windows.Media.MediaProperties
             return true;
         }
 
-        private static ReadOnlySpan<byte> TopLevelBox(byte[] file, string type)
+        /// <summary>The file's top-level moov box, read without the media data around it.</summary>
+        private static byte[] MovieBox(string path)
         {
-            long offset = 0;
-            while (offset + 8 <= file.Length)
+            using var file = File.OpenRead(path);
+            Span<byte> header = stackalloc byte[16];
+            while (file.Position + 8 <= file.Length)
             {
-                long size = BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan((int)offset));
-                var header = 8;
-                if (size == 1) { size = (long)BinaryPrimitives.ReadUInt64BigEndian(file.AsSpan((int)offset + 8)); header = 16; }
-                if (size == 0) size = file.Length - offset;
-                if (size < header || offset + size > file.Length) break;
-                if (Encoding.ASCII.GetString(file, (int)offset + 4, 4) == type)
-                    return file.AsSpan((int)offset, (int)size);
-                offset += size;
+                var start = file.Position;
+                file.ReadExactly(header[..8]);
+                long size = BinaryPrimitives.ReadUInt32BigEndian(header);
+                var headerLength = 8;
+                if (size == 1)
+                {
+                    file.ReadExactly(header[8..]);
+                    size = (long)BinaryPrimitives.ReadUInt64BigEndian(header[8..]);
+                    headerLength = 16;
+                }
+                if (size == 0) size = file.Length - start;
+                if (size < headerLength || start + size > file.Length) break;
+                if (header[4..8].SequenceEqual("moov"u8))
+                {
+                    var box = new byte[size];
+                    file.Position = start;
+                    file.ReadExactly(box);
+                    return box;
+                }
+                file.Position = start + size;
             }
             return [];
         }
