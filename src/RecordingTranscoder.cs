@@ -1,10 +1,8 @@
 using System.Text.Json;
-using System.Runtime.InteropServices;
 using Windows.Storage;
 using Windows.Media.Core;
 using Windows.Media.MediaProperties;
 using Windows.Media.Transcoding;
-using Windows.Storage.FileProperties;
 
 namespace Echo.PlatformBridge.Windows;
 

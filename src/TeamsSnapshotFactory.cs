@@ -1,11 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Text.Json;
-
 namespace Echo.PlatformBridge.Windows;
 
 /// <summary>
