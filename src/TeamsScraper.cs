@@ -9,7 +9,7 @@ internal sealed class TeamsScraper
 
     public bool IsLiveMeeting(AccessibilityNode root)
     {
-        return Descendants(root).Any(node => node.Identifier?.Equals("hangup-button", StringComparison.OrdinalIgnoreCase) == true);
+        return DescendantsAndSelf(root).Any(node => node.Identifier?.Equals("hangup-button", StringComparison.OrdinalIgnoreCase) == true);
     }
 
     public AccessibilityNode? LiveRoot(AccessibilityNode root)
@@ -17,7 +17,7 @@ internal sealed class TeamsScraper
         // Active-call validation must not recurse into shared browsers or other
         // document content. A native Teams document with hangup-button is the
         // only canonical live root.
-        return Descendants(root)
+        return DescendantsAndSelf(root)
             .Where(node => node.Role.Equals("Document", StringComparison.Ordinal))
             .FirstOrDefault(IsLiveMeeting);
     }
@@ -25,19 +25,19 @@ internal sealed class TeamsScraper
     public TeamsPlatformSnapshot Scrape(AccessibilityNode root)
     {
         var participants = ParticipantTiles(root);
-        var activeOverlays = Descendants(root)
+        var activeOverlays = DescendantsAndSelf(root)
             .Where(node => node.ClassSet.Contains(ActiveSpeakerClassMarker))
             .ToArray();
-        var activePositions = participants
+        var activeSpeakers = participants
             .Where(tile => tile.IsOutlined || activeOverlays.Any(overlay => FramesRepresentSameTeamsTile(tile.Node.Bounds, overlay.Bounds)))
             .Select(tile => tile.Name)
             .ToHashSet(StringComparer.Ordinal);
-        activePositions.UnionWith(TextualActiveSpeakers(root));
+        activeSpeakers.UnionWith(TextualActiveSpeakers(root));
         var participantNames = participants.Select(tile => tile.Name).ToHashSet(StringComparer.Ordinal);
-        participantNames.UnionWith(activePositions);
+        participantNames.UnionWith(activeSpeakers);
         return new TeamsPlatformSnapshot(
             participantNames,
-            activePositions,
+            activeSpeakers,
             LocalMicrophoneState(root),
             participants.FirstOrDefault(tile => tile.IsLocal)?.Name,
             HasAmbiguousIdentity(root));
@@ -103,7 +103,7 @@ internal sealed class TeamsScraper
     {
         var byName = new Dictionary<string, TeamsParticipantTile>(StringComparer.Ordinal);
 
-        foreach (var container in Descendants(root))
+        foreach (var container in DescendantsAndSelf(root))
         {
             if (container.IsTextContent)
                 continue;
@@ -126,13 +126,13 @@ internal sealed class TeamsScraper
         // rows; every row represents a visible participant panel, not the
         // presenter's shared document. Use the same deterministic identity
         // dedupe so a person is one participant however many surfaces show them.
-        var sharingRows = Descendants(root)
+        var sharingRows = DescendantsAndSelf(root)
             .Where(node => Values(node).Any(value =>
                 value.Equals("Shared content view", StringComparison.OrdinalIgnoreCase)))
             .ToArray();
         foreach (var sharingRow in sharingRows)
         {
-            var stageDescendants = Descendants(sharingRow);
+            var stageDescendants = DescendantsAndSelf(sharingRow);
             foreach (var menuItem in stageDescendants)
             {
                 if (!menuItem.Role.Equals("MenuItem", StringComparison.Ordinal))
@@ -167,7 +167,7 @@ internal sealed class TeamsScraper
     /// </summary>
     private static bool HasLightMeetingSpeakerOutline(AccessibilityNode tile)
     {
-        return Descendants(tile)
+        return DescendantsAndSelf(tile)
             .Where(node => node.ChildNodes.Count == 0 &&
                 !Values(node).Any() &&
                 node.ClassSet.Contains("fui-Flex") &&
@@ -242,17 +242,17 @@ internal sealed class TeamsScraper
     private static HashSet<string> TextualActiveSpeakers(AccessibilityNode root)
     {
         var names = new HashSet<string>(StringComparer.Ordinal);
-        string[] prefixes = [" is active speaker", " is speaking"];
-        foreach (var node in Descendants(root))
+        string[] suffixes = [" is active speaker", " is speaking"];
+        foreach (var node in DescendantsAndSelf(root))
         {
             if (node.IsTextContent)
                 continue;
             foreach (var value in Values(node))
             {
-                foreach (var prefix in prefixes)
+                foreach (var suffix in suffixes)
                 {
-                    if (value.EndsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
-                        NormalizeParticipantName(value[..^prefix.Length]) is { } name)
+                    if (value.EndsWith(suffix, StringComparison.OrdinalIgnoreCase) &&
+                        NormalizeParticipantName(value[..^suffix.Length]) is { } name)
                         names.Add(name);
                 }
             }
@@ -278,7 +278,7 @@ internal sealed class TeamsScraper
 
     private static bool? LocalMicrophoneState(AccessibilityNode root)
     {
-        var button = Descendants(root).FirstOrDefault(node =>
+        var button = DescendantsAndSelf(root).FirstOrDefault(node =>
             node.Identifier?.Equals("mic-button", StringComparison.OrdinalIgnoreCase) == true ||
             node.Identifier?.Equals("microphone-button", StringComparison.OrdinalIgnoreCase) == true);
         if (button is null)
@@ -358,16 +358,16 @@ internal sealed class TeamsScraper
     }
 
     private static bool Contains(AccessibilityNode root, Func<AccessibilityNode, bool> predicate)
-        => Descendants(root).Any(predicate);
+        => DescendantsAndSelf(root).Any(predicate);
 
-    private static IEnumerable<AccessibilityNode> Descendants(AccessibilityNode root)
+    private static IEnumerable<AccessibilityNode> DescendantsAndSelf(AccessibilityNode root)
         => MeetScraper.DescendantsAndSelf(root);
 
     private static IEnumerable<string> Values(AccessibilityNode node)
     {
-        if (!string.IsNullOrWhiteSpace(node.Name)) yield return node.Name!;
-        if (!string.IsNullOrWhiteSpace(node.Description)) yield return node.Description!;
-        if (!string.IsNullOrWhiteSpace(node.Value)) yield return node.Value!;
+        if (!string.IsNullOrWhiteSpace(node.Name)) yield return node.Name;
+        if (!string.IsNullOrWhiteSpace(node.Description)) yield return node.Description;
+        if (!string.IsNullOrWhiteSpace(node.Value)) yield return node.Value;
     }
 
     private sealed record TeamsParticipantTile(
