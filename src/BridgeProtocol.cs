@@ -20,7 +20,7 @@ internal interface IPlatformSnapshot
     IReadOnlyList<string> Capabilities { get; }
     string MeetingUrl { get; }
     int TabId { get; }
-    string MeetingTitle { get; }
+    string? MeetingTitle { get; }
     IReadOnlyList<BridgeParticipant> Participants { get; }
     IReadOnlySet<string> Speakers { get; }
     bool? LocalMicrophoneMuted { get; }

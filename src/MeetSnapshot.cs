@@ -10,7 +10,7 @@ internal sealed record MeetSnapshot(
     IReadOnlyList<BridgeParticipant> Participants,
     IReadOnlySet<string> Speakers,
     bool? LocalMicrophoneMuted,
-    string SelfTileId,
+    string? SelfTileId,
     bool IdentityAmbiguous = false,
     bool IsPictureInPicture = false) : IPlatformSnapshot
 {

@@ -10,7 +10,7 @@ internal sealed record TeamsSnapshot(
     IReadOnlyList<BridgeParticipant> Participants,
     IReadOnlySet<string> Speakers,
     bool? LocalMicrophoneMuted,
-    string SelfTileId,
+    string? SelfTileId,
     bool IdentityAmbiguous = false) : IPlatformSnapshot
 {
     public string Platform => "teams";
