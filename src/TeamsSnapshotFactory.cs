@@ -16,7 +16,7 @@ internal sealed class TeamsSnapshotFactory
         var scraped = _scraper.Scrape(liveRoot);
         var names = scraped.ParticipantNames.Order(StringComparer.Ordinal).ToArray();
         var participants = names.Select(name => new BridgeParticipant(TeamsTileId(name), name)).ToArray();
-        return new TeamsSnapshot($"teams:{window.ProcessId}:{(long)window.WindowHandle}", window.ProcessId,
+        return new TeamsSnapshot($"teams:{window.ProcessId}:{window.WindowHandle}", window.ProcessId,
             _scraper.MeetingTitle(liveRoot),
             participants, scraped.ActiveSpeakerNames, scraped.LocalMicrophoneMuted,
             scraped.SelfName is null ? null : TeamsTileId(scraped.SelfName), scraped.IdentityAmbiguous);
@@ -24,8 +24,7 @@ internal sealed class TeamsSnapshotFactory
 
     internal static string TeamsTileId(string name)
     {
-        var hash = StableHash(name.ToLowerInvariant());
-        return "teams-ia2-" + Base36(hash);
+        return "teams-ia2-" + Base36(StableHash(name.ToLowerInvariant()));
     }
 
     private static ulong StableHash(string value)
