@@ -34,27 +34,27 @@ internal static class RecordingTranscoder
             throw new InvalidOperationException($"Recording encoder cannot transcode: {prepared.FailureReason}");
         }
         await prepared.TranscodeAsync();
-        var requestedProperties = await destination.Properties.GetMusicPropertiesAsync();
-        var requestedDuration = requestedProperties.Duration;
-        var requestedOutputDuration = await ReadAudioDurationAsync(destination);
-        ValidateDuration(sourceDuration, requestedOutputDuration, new FileInfo(destinationFullPath).Length);
+        var metadataProperties = await destination.Properties.GetMusicPropertiesAsync();
+        var metadataDuration = metadataProperties.Duration;
+        var outputDuration = await ReadAudioDurationAsync(destination);
+        ValidateDuration(sourceDuration, outputDuration, new FileInfo(destinationFullPath).Length);
         var outputProfile = await MediaEncodingProfile.CreateFromFileAsync(destination);
         if (outputProfile.Audio.Bitrate == 0)
             throw new InvalidDataException("Recording encoder did not report the output bitrate");
         if (outputProfile.Audio.Bitrate != bitrate)
             throw new RecordingProfileUnsupportedException($"Recording encoder selected {outputProfile.Audio.Bitrate}bps for a {bitrate}bps request");
         var bytes = new FileInfo(destinationFullPath).Length;
-        var averageBitsPerSecond = bytes * 8 / requestedOutputDuration.TotalSeconds;
+        var averageBitsPerSecond = bytes * 8 / outputDuration.TotalSeconds;
         return new
         {
             requested = bitrate,
             accepted = true,
             actual_bitrate_bps = outputProfile.Audio.Bitrate,
-            metadata_bitrate_bps = requestedProperties.Bitrate,
+            metadata_bitrate_bps = metadataProperties.Bitrate,
             average_bits_per_second = Math.Round(averageBitsPerSecond),
             file_bytes = bytes,
-            output_duration_ms = requestedOutputDuration.TotalMilliseconds,
-            requested_output_duration_ms = requestedDuration.TotalMilliseconds,
+            output_duration_ms = outputDuration.TotalMilliseconds,
+            requested_output_duration_ms = metadataDuration.TotalMilliseconds,
             sample_rate_hz = outputProfile.Audio.SampleRate,
             channels = outputProfile.Audio.ChannelCount,
             actual_bitrate_near_request = averageBitsPerSecond < bitrate * 1.2,
@@ -101,7 +101,7 @@ internal static class RecordingTranscoder
             using (var writer = new BinaryWriter(File.Create(sourcePath)))
             {
                 var sampleRate = 48_000;
-                var frequency = 2764.601535159018;
+                var frequency = 2 * Math.PI * 440;
                 var seconds = 60;
                 var samples = sampleRate * seconds;
                 writer.Write("RIFF"u8);
