@@ -111,8 +111,9 @@ namespace Windows.Media.MediaProperties
             // ES_Descriptor (tag 3): ES_ID, flags, then the optional fields the flags announce.
             if (!Descriptor(ref descriptors, 3)) return 0;
             var flags = descriptors[2];
-            var skip = 3 + ((flags & 0x80) != 0 ? 2 : 0) + ((flags & 0x20) != 0 ? 2 : 0);
-            if ((flags & 0x40) != 0) skip += 1 + descriptors[3 + ((flags & 0x80) != 0 ? 2 : 0)];
+            var dependsOnLength = (flags & 0x80) != 0 ? 2 : 0;
+            var skip = 3 + dependsOnLength + ((flags & 0x20) != 0 ? 2 : 0);
+            if ((flags & 0x40) != 0) skip += 1 + descriptors[3 + dependsOnLength];
             descriptors = descriptors[skip..];
             // DecoderConfigDescriptor (tag 4): objectType, streamType, bufferSizeDB(3), maxBitrate, avgBitrate.
             if (!Descriptor(ref descriptors, 4)) return 0;
